@@ -59,6 +59,7 @@ public static class Program
                     return Wachtwoord(args.ElementAtOrDefault(1));
                 case "begeleid":
                     return Begeleid();
+#if NETFRAMEWORK
                 case "tray":
                     return Sta(() => Tray.Draai(args.Skip(1).ToArray()));
                 case "wachtwoord-venster":
@@ -69,6 +70,7 @@ public static class Program
                     return Tray.Pauzeer(false);
                 case "hervat":
                     return Tray.Pauzeer(true);
+#endif
                 case "afdruk":
                     // Throwing here lets the shared catch below print the elevation hint and
                     // return 2.
@@ -103,6 +105,11 @@ public static class Program
                     // command exits 1.
                     return opdracht == "" ? 0 : 1;
             }
+        }
+        catch (BeeldschermFout e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
         }
         catch (UnauthorizedAccessException)
         {
@@ -157,7 +164,7 @@ public static class Program
     }
 
     /// <summary>Het beginpunt zelf: de bewaakte dienst en de losse test draaien hetzelfde.</summary>
-    private static async Task<int> DraaiAgent(bool voorgrond)
+    internal static async Task<int> DraaiAgent(bool voorgrond, CancellationToken dienstStopt = default)
     {
         // Per-monitor DPI-bewust: anders meten de schermen geschaald en klopt de verkleining niet.
         if (OperatingSystem.IsWindows()) Win.SetProcessDpiAwarenessContext(-4);
@@ -194,7 +201,7 @@ public static class Program
         });
         agent.SessieBegint += b => Log($"Sessie van {b.Naam} ({b.Ip})");
         agent.SessieEindigt += b => Log("Sessie van " + b.Naam + " afgelopen");
-        using var stop = new CancellationTokenSource();
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(dienstStopt);
         // Setting e.Cancel keeps Ctrl+C from killing the process, so DraaiAsync sees the cancelled
         // token and can shut down itself.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };

@@ -36,21 +36,21 @@ internal static class StatusPipe
                 try
                 {
                     // Expliciete rechten: de dienst draait als SYSTEM, en zonder deze regels kan de tray als gebruiker de pijp niet openen.
-                    var veiligheid = new PipeSecurity();
+                    var veiligheid = OperatingSystem.IsWindows() ? new PipeSecurity() : null;
                     // Niemand via het netwerk.
-                    veiligheid.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
-                    veiligheid.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                    veiligheid.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    veiligheid?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
+                    veiligheid?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    veiligheid?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                     // Aangemelde gebruikers mogen alleen lezen, zodat de tray de status kan tonen.
-                    veiligheid.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
+                    veiligheid?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
                         PipeAccessRights.ReadData | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize,
                         System.Security.AccessControl.AccessControlType.Allow));
                     // The running account also gets full control, so the pipe can be created when
                     // the process does not run as SYSTEM.
-                    veiligheid.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    veiligheid?.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                     // One instance and zero buffer sizes: a single client per cycle, and the next
                     // one can connect only after this pipe is recreated.
-                    using var pijp = NamedPipeServerStreamAcl.Create(Naam, PipeDirection.Out, 1,
+                    using var pijp = veiligheid == null ? new NamedPipeServerStream(Naam, PipeDirection.Out, 1) : NamedPipeServerStreamAcl.Create(Naam, PipeDirection.Out, 1,
                         PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, veiligheid, HandleInheritability.None);
                     // Blocks this background thread until a reader connects.
                     pijp.WaitForConnection();
