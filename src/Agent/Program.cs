@@ -201,7 +201,8 @@ public static class Program
         });
         agent.SessieBegint += b => Log($"Sessie van {b.Naam} ({b.Ip})");
         agent.SessieEindigt += b => Log("Sessie van " + b.Naam + " afgelopen");
-        using var stop = CancellationTokenSource.CreateLinkedTokenSource(dienstStopt);
+        // Not disposed: ProcessExit may still cancel it after DraaiAsync has returned.
+        var stop = CancellationTokenSource.CreateLinkedTokenSource(dienstStopt);
         // Setting e.Cancel keeps Ctrl+C from killing the process, so DraaiAsync sees the cancelled
         // token and can shut down itself.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
