@@ -181,7 +181,7 @@ public static class Handtekening
             var actie = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
             // dwStateAction stays 0, so no state handle is returned and nothing has to be closed
             // afterwards.
-            return WinVerifyTrust(new nint(-1), ref actie, ref data);
+            return WinVerifyTrust((nint)(-1), ref actie, ref data);
         }
         finally
         {
