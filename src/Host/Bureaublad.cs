@@ -49,8 +49,10 @@ sealed class XBureaublad : Bureaublad
 
     public XBureaublad()
     {
-        var naam = Environment.GetEnvironmentVariable("DISPLAY");
-        if (string.IsNullOrEmpty(naam)) throw new BeeldschermFout("Geen beeldscherm: DISPLAY is niet gezet (start onder X, of met xvfb-run).");
+        // De systemd-dienst krijgt geen DISPLAY mee: dan het eerste scherm waarvan de X-server een socket heeft.
+        var naam = Environment.GetEnvironmentVariable("DISPLAY") ?? (Directory.Exists("/tmp/.X11-unix")
+            ? Directory.GetFiles("/tmp/.X11-unix", "X*").Select(f => ":" + Path.GetFileName(f)[1..]).OrderBy(f => f).FirstOrDefault() : null);
+        if (string.IsNullOrEmpty(naam)) throw new BeeldschermFout("Geen beeldscherm: DISPLAY is niet gezet en er draait geen X-server (start onder X, of met xvfb-run).");
         try { _display = XOpenDisplay(naam); }
         catch (DllNotFoundException) { throw new BeeldschermFout("libX11 ontbreekt: sudo apt install libx11-6"); }
         if (_display == IntPtr.Zero) throw new BeeldschermFout("Beeldscherm " + naam + " is niet te openen.");

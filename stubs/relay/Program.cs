@@ -183,7 +183,12 @@ static class Kijker
         var kop = new byte[4];
         for (var i = 1; i <= aantal; i++)
         {
-            await stroom.ReadExactlyAsync(kop);
+            try { await stroom.ReadExactlyAsync(kop); }
+            catch (EndOfStreamException)
+            {
+                Console.WriteLine($"De agent sloot de sessie na {i - 1} beelden");
+                return 1;
+            }
             var beeld = new byte[kop[0] << 24 | kop[1] << 16 | kop[2] << 8 | kop[3]];
             await stroom.ReadExactlyAsync(beeld);
             int Getal(int k) => beeld[k * 2] << 8 | beeld[k * 2 + 1];
