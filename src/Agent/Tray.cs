@@ -488,7 +488,7 @@ internal static class Tray {
 		// The work starts only once the window is shown, so progress has a visible label to write
 		// to.
 		dlg.Shown += async (_, _) => await dlg.DraaiAsync();
-		Application.Run(dlg);
+		dlg.ShowDialog();
 		return dlg.Uitslag;
 	}
 
