@@ -64,9 +64,10 @@ public class Dialoog : Form
     /// </summary>
     Label? _fout;
     /// <summary>
-    /// Makes sure the window grows for the error line only the first time an error is shown.
+    /// The height the window has grown for the error line, so a later error grows it only by the
+    /// difference.
     /// </summary>
-    bool _foutGetoond;
+    int _foutHoogte;
 
     public Dialoog(string titel)
     {
@@ -291,7 +292,7 @@ public class Dialoog : Form
     }
 
     /// <summary>
-    /// Shows the error inline when Foutregel was called. The first time, the window grows by the
+    /// Shows the error inline when Foutregel was called. The window grows to make room for the
     /// label height plus 12 logical units, and every FlowLayoutPanel other than Rooster is moved to
     /// 8 units below the column.
     /// </summary>
@@ -306,11 +307,8 @@ public class Dialoog : Form
         _fout.Text = tekst;
         _fout.Visible = true;
         int extra = _fout.PreferredSize.Height + LogicalToDeviceUnits(12);
-        if (!_foutGetoond)
-        {
-            ClientSize = new Size(ClientSize.Width, ClientSize.Height + extra);
-            _foutGetoond = true;
-        }
+        ClientSize = new Size(ClientSize.Width, ClientSize.Height + extra - _foutHoogte);
+        _foutHoogte = extra;
 
         foreach (Control andere in Controls)
             if (andere is FlowLayoutPanel last && last != Rooster)
@@ -319,9 +317,9 @@ public class Dialoog : Form
 
     /// <summary>
     /// Both buttons are disabled and OK reads "Bezig..." while the check runs, so a second click
-    /// cannot start another check and Cancel cannot close the window during it. AccountFout and
-    /// RelayFout show their own message; any other exception shows a fixed message that the relay
-    /// cannot be reached.
+    /// cannot start another check and neither Cancel nor Escape can close the window during it.
+    /// AccountFout and RelayFout show their own message; any other exception shows a fixed message
+    /// that the relay cannot be reached.
     /// </summary>
     async void OkGeklikt(object? a, EventArgs b)
     {
@@ -346,7 +344,7 @@ public class Dialoog : Form
     /// </summary>
     void ToetsIngedrukt(object? a, KeyEventArgs e)
     {
-        if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; e.Handled = true; }
+        if (e.KeyCode == Keys.Escape) { if (Annuleer.Enabled) DialogResult = DialogResult.Cancel; e.Handled = true; }
         else if (e.KeyCode == Keys.Enter && ActiveControl is not ComboBox)
         {
             e.SuppressKeyPress = true;

@@ -135,6 +135,12 @@ public class AgentTests
         Assert.Contains("Druk op Enter", tekst);
         Assert.Equal(0, Kijk(id, "--wachtwoord GEHEIM456").Code);
 
+        var bestand = Path.Combine(uit, "wachtwoord.txt");
+        File.WriteAllText(bestand, "GEHEIM789\n");
+        Assert.Equal(0, Draai(server, $"installeer --wachtwoord-bestand {bestand}").Code);
+        Assert.False(File.Exists(bestand));
+        Assert.Equal(0, Kijk(id, "--wachtwoord GEHEIM789").Code);
+
         Assert.Equal(0, Draai(server, "verwijder").Code);
         Assert.NotEqual(0, Draai(Path.Combine(Wortel, "stubs/systemd/systemctl"), "is-active --quiet connect-server").Code);
         Assert.False(File.Exists("/opt/connect/connect-server") || File.Exists("/etc/systemd/system/connect-server.service"));

@@ -58,10 +58,10 @@ public static class Installatie
         string? naam = Optie(args, "--naam");
         var zonderTerminal = args.Contains("--geen-terminal");
         // When both are given and the file exists, the password from the file wins over
-        // --wachtwoord; a failed delete is ignored.
+        // --wachtwoord, without the line end a text file closes with; a failed delete is ignored.
         if (Optie(args, "--wachtwoord-bestand") is { } wwBestand && File.Exists(wwBestand))
         {
-            wachtwoord = File.ReadAllText(wwBestand);
+            wachtwoord = File.ReadAllText(wwBestand).TrimEnd('\r', '\n');
             try { File.Delete(wwBestand); } catch { }
         }
 

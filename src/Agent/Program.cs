@@ -173,7 +173,7 @@ public static class Program
         if (!profiel.HeeftWachtwoord) Log("Let op: er is nog geen wachtwoord ingesteld (connect-server wachtwoord).");
         var relay = RelayInstelling.Laad();
         Direct.LogPad = Path.Combine(RelayInstelling.GedeeldeMap, "verbindingen.log");
-        var agent = new AgentDienst(relay, profiel, voorgrond: false, terminalMogelijk: false);
+        var agent = new AgentDienst(relay, profiel, voorgrond, terminalMogelijk: false);
         // Holds the most recent status: repeats are logged only once, and the status pipe below
         // derives "verbonden" from it.
         var laatste = "";

@@ -453,8 +453,10 @@ internal static class Tray {
 				};
 				using var proc = Process.Start(psi)!;
 				// The downloaded exe runs its own install, and both output streams are kept so a
-				// non-zero exit code can show why it failed.
-				string uit = await proc.StandardOutput.ReadToEndAsync() + await proc.StandardError.ReadToEndAsync();
+				// non-zero exit code can show why it failed. Both are read at once, so a full
+				// error pipe cannot block the installer.
+				var fouten = proc.StandardError.ReadToEndAsync();
+				string uit = await proc.StandardOutput.ReadToEndAsync() + await fouten;
 				await proc.WaitForExitAsync();
 				if (proc.ExitCode != 0)
 					throw new IOException("De installatie gaf een fout: " + uit.Trim());
