@@ -76,7 +76,7 @@ public class Dialoog : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = ShowInTaskbar = false;
         StartPosition = FormStartPosition.CenterParent;
-        AutoScaleMode = AutoScaleMode.Dpi;  // elk scherm eigen DPI — § 2
+        AutoScaleMode = AutoScaleMode.Dpi;  // elk scherm eigen DPI
         BackColor = Achter;
         ForeColor = Stijl.Tekst;
         // Lets the form's KeyDown see Escape and Enter before the focused control handles them.
@@ -144,12 +144,12 @@ public class Dialoog : Form
 
     /// Twee invoervelden op één rij: het tweede krijgt breedTwee, het eerste
     /// de rest van de breedte. Elk veld heeft zijn label erboven.
-    protected (System.Windows.Forms.TextBox, System.Windows.Forms.TextBox) Paar(
+    protected (TextBox, TextBox) Paar(
         string labelEen, string waardeEen, string labelTwee, string waardeTwee, int breedTwee,
-        bool geheimTwee = false, Control? in_ = null)
+        bool geheimTwee = false, Control? houder = null)
     {
-        // in_ lets the pair go into another container; without it, the pair is added to Rooster.
-        Control.ControlCollection doel = in_?.Controls ?? Rooster.Controls;
+        // houder lets the pair go into another container; without it, the pair is added to Rooster.
+        Control.ControlCollection doel = houder?.Controls ?? Rooster.Controls;
         int afstand = LogicalToDeviceUnits(8);
         int twee = LogicalToDeviceUnits(breedTwee);
         // The first field takes what is left after the second field and the gap, e.g. 340 − 100 −
@@ -311,8 +311,8 @@ public class Dialoog : Form
         _foutHoogte = extra;
 
         foreach (Control andere in Controls)
-            if (andere is FlowLayoutPanel last && last != Rooster)
-                last.Top = Rooster.Bottom + LogicalToDeviceUnits(8);
+            if (andere is FlowLayoutPanel rij && rij != Rooster)
+                rij.Top = Rooster.Bottom + LogicalToDeviceUnits(8);
     }
 
     /// <summary>
@@ -326,13 +326,13 @@ public class Dialoog : Form
         if (Controle is null) { DialogResult = DialogResult.OK; return; }
         Ok.Enabled = Annuleer.Enabled = false;
         string tekst = Ok.Text; Ok.Text = "Bezig...";
-        string? c;
-        try { c = await Controle(); }
-        catch (Exception e) when (e is Kern.AccountFout or Kern.RelayFout) { c = e.Message; }
-        catch { c = "De relay is niet bereikbaar. Probeer het zo opnieuw."; }
+        string? fout;
+        try { fout = await Controle(); }
+        catch (Exception e) when (e is Kern.AccountFout or Kern.RelayFout) { fout = e.Message; }
+        catch { fout = "De relay is niet bereikbaar. Probeer het zo opnieuw."; }
         Ok.Text = tekst; Ok.Enabled = Annuleer.Enabled = true;
-        if (c is null) DialogResult = DialogResult.OK;
-        else ToonFout(c);
+        if (fout is null) DialogResult = DialogResult.OK;
+        else ToonFout(fout);
     }
     /// <summary>
     /// Setting DialogResult on a modal form closes it, and ShowDialog returns that value.
@@ -468,7 +468,7 @@ public sealed class Vraag : Dialoog
         if (Knoppenrij.PreferredSize.Width > breed)
         {
             // Controls[0] is the question label that the constructor added first.
-            Control bovenste = (Control)Rooster.Controls[0];
+            Control bovenste = Rooster.Controls[0];
             bovenste.MinimumSize = new Size(Knoppenrij.PreferredSize.Width, 0);
             bovenste.MaximumSize = new Size(Knoppenrij.PreferredSize.Width, 0);
             Herschik();
