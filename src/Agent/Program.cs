@@ -273,10 +273,10 @@ public static class Program
             // frame, as the output line says.
             encoder.Vergeet();
             sw.Restart();
-            var goed = encoder.Maak(beeld, i);
+            var gecodeerd = encoder.Maak(beeld, i);
             code += sw.ElapsedMilliseconds;
             // A null result counts as zero bytes.
-            bytes += goed?.Length ?? 0;
+            bytes += gecodeerd?.Length ?? 0;
         }
         // Bytes are averaged then divided by 1024: a total of 5,242,880 bytes prints as 512 KB per
         // frame.
@@ -294,9 +294,9 @@ public static class Program
             verklein += sw.ElapsedMilliseconds;
             encoder.Vergeet();
             sw.Restart();
-            var goed = encoder.Maak(verkleind, i);
+            var gecodeerd = encoder.Maak(verkleind, i);
             code += sw.ElapsedMilliseconds;
-            bytes += goed?.Length ?? 0;
+            bytes += gecodeerd?.Length ?? 0;
         }
         Console.WriteLine($"verkleind naar {klein.B}x{klein.H}: verkleinen {verklein / 10} ms, coderen {code / 10} ms, {bytes / 10 / 1024} KB per beeld");
         return 0;

@@ -163,9 +163,9 @@ internal static class Tray {
 		// checks come at ticks 1440, 2880 and so on, and 1440 × 15 s is 6 hours.
 		int tik = 0;
 		tijd.Tick += async (_, _) => {
-			var s0 = TrayStatus.Haal(_nieuw);
+			var status = TrayStatus.Haal(_nieuw);
 			// Kort keeps the tooltip within 63 characters.
-			icoon.Text = Kort("Connect: " + (s0.Id != "" ? RelayClient.NetteId(s0.Id) + ", " : "") + s0.Regel);
+			icoon.Text = Kort("Connect: " + (status.Id != "" ? RelayClient.NetteId(status.Id) + ", " : "") + status.Regel);
 			if (tik++ % 1440 == 0)
 				_nieuw = await NieuweVersieAsync();
 
@@ -270,8 +270,8 @@ internal static class Tray {
 			y += 32 * xf;
 			// The dot uses Zwak when paused, Online when connected, and Waarschuwing when running
 			// but not connected.
-			using (var onderbol = new SolidBrush(!s.Dienst ? Stijl.Zwak : s.Verbonden ? Stijl.Online : Stijl.Waarschuwing))
-				g.FillEllipse(onderbol, x, y + 6 * xf, 8 * xf, 8 * xf);
+			using (var bol = new SolidBrush(!s.Dienst ? Stijl.Zwak : s.Verbonden ? Stijl.Online : Stijl.Waarschuwing))
+				g.FillEllipse(bol, x, y + 6 * xf, 8 * xf, 8 * xf);
 			TextRenderer.DrawText(g, s.Regel, st, new Rectangle((int)(x + 14 * xf), (int)y, (int)(breed - 14 * xf), (int)(20 * xf)), Stijl.Tekst, vlag);
 			y += 22 * xf;
 			// && binds tighter than ||, so the version line turns to the warning colour when an
