@@ -280,7 +280,7 @@ public static class Installatie
             Thread.Sleep(1000);
             // Activity is only accepted from the fourth second on, and the wait gives up after ten
             // seconds.
-            if (i >= 3 && Run("systemctl", "is-active --quiet connect-server") == 0) return true;
+            if (i >= 3 && Run("systemctl", $"is-active --quiet {LinuxDienst}") == 0) return true;
         }
         return false;
     }
@@ -309,8 +309,8 @@ public static class Installatie
         Directory.CreateDirectory(LinuxMap);
         var doel = Path.Combine(LinuxMap, "connect-server");
         // The running service is stopped first so its binary can be overwritten.
-        if (Run("systemctl", "is-active --quiet connect-server") == 0)
-            Run("systemctl", "stop connect-server");
+        if (Run("systemctl", $"is-active --quiet {LinuxDienst}") == 0)
+            Run("systemctl", $"stop {LinuxDienst}");
         if (!SamePath(Environment.ProcessPath!, doel))
             File.Copy(Environment.ProcessPath!, doel, true);
         // Mode 755: the owner may write, and everyone may read and execute.
