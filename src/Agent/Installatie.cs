@@ -76,14 +76,14 @@ public static class Installatie
         Directory.CreateDirectory(map);
         if (OperatingSystem.IsWindows()) BeveiligMapWindows();
 
-        var maker = Path.Combine(AppContext.BaseDirectory, "relay.json");
+        var naastProgramma = Path.Combine(AppContext.BaseDirectory, "relay.json");
         var doel = Path.Combine(map, "relay.json");
         // A file given with --relay-bestand wins; otherwise the one next to the program is copied,
         // unless it already is the target, which would copy a file onto itself.
         if (relayBestand != null && File.Exists(relayBestand))
             File.Copy(relayBestand, doel, true);
-        else if (File.Exists(maker) && !SamePath(maker, doel))
-            File.Copy(maker, doel, true);
+        else if (File.Exists(naastProgramma) && !SamePath(naastProgramma, doel))
+            File.Copy(naastProgramma, doel, true);
 
         // ID en wachtwoord staan in de gedeelde map: dan blijven ze bij een
         // update behouden.
@@ -346,10 +346,9 @@ public static class Installatie
             "[Install]\r\n" +
             "WantedBy=multi-user.target\r\n");
         Run("systemctl", "daemon-reload");
-        // The true argument is stil, which hides systemctl output.
-        Run("systemctl", $"enable {LinuxDienst}", true);
+        Run("systemctl", $"enable {LinuxDienst}", stil: true);
         // Een eerdere mislukte start niet laten meetellen bij de nieuwe.
-        Run("systemctl", $"reset-failed {LinuxDienst}", true);
+        Run("systemctl", $"reset-failed {LinuxDienst}", stil: true);
         Run("systemctl", $"restart {LinuxDienst}");
         // A failed start prints the last 25 log lines and throws InstallatieFout, which Installeer
         // turns into exit code 3.
@@ -473,7 +472,7 @@ public static class Installatie
                 Run("sc", $"start {WinDienst}", stil: true);
             }
             else
-                Run("systemctl", $"try-restart {LinuxDienst}", true);
+                Run("systemctl", $"try-restart {LinuxDienst}", stil: true);
         }
         catch { }
     }
